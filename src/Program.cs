@@ -21,7 +21,7 @@ namespace ConsoleListener
             Trace.WriteLine("Starting Application", "Information");
 
             string connectionString = "Endpoint=sb://devicebus.example/;SharedSecretIssuer=owner;SharedSecretValue=<shared-secret-value>";
-            IPEndPoint deviceEndPoint = CreateIPEndPoint("192.168.15.100:10100");
+            IPEndPoint deviceEndPoint = CreateIPEndPoint(args.Length > 0 ? args[0] : "192.168.15.100:10100");
 
             var messagingFactory = MessagingFactory.CreateFromConnectionString(connectionString);
 
