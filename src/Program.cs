@@ -50,7 +50,7 @@ namespace ConsoleListener
                 while (true)
                 {
                     TcpClient client = await listener.AcceptTcpClientAsync();
-                    if (client != null)
+                    if (client != null) _ = Task.Run(async () =>
                     {
                         try
                         {
@@ -60,16 +60,17 @@ namespace ConsoleListener
 
                             byte[] buffer = new byte[64];
 
-                            if (await netStream.ReadAsync(buffer, 0, 4) == 4)
+                            if (netStream.ReadAtLeast(buffer.AsSpan(0, 4), 4, false) == 4)
                             {
                                 int signalDev = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(buffer, 0));
                                 Console.WriteLine("Received signal for device:" + signalDev); 
                                 Trace.WriteLine("Received signal for device:" + signalDev);
 
+                                MessageReceiver receiver = null;
                                 try
                                 {
                                     Console.WriteLine(string.Format("dev{0:X8}", signalDev));
-                                    MessageReceiver receiver = messagingFactory.CreateMessageReceiver(string.Format("dev{0:X8}", signalDev), ReceiveMode.PeekLock);
+                                    receiver = messagingFactory.CreateMessageReceiver(string.Format("dev{0:X8}", signalDev), ReceiveMode.PeekLock);
                                     Console.WriteLine("Connected to Queue");
 
                                     while (true)
@@ -84,7 +85,7 @@ namespace ConsoleListener
                                             if (message != null)
                                             {
                                                 Stream stream = message.GetBody<Stream>();
-                                                var reader = new StreamReader(stream);
+                                                using var reader = new StreamReader(stream);
                                                 string s = reader.ReadToEnd();
 
                                                 if (s != null)
@@ -119,6 +120,7 @@ namespace ConsoleListener
                                 }
                                 finally
                                 {
+                                    if (receiver != null) receiver.Close();
                                     client.Close();
                                 }
                             }
@@ -144,7 +146,7 @@ namespace ConsoleListener
                             Console.WriteLine(ex.Message);
                         }
 
-                    }
+                    });
                 }
             }
             catch (Exception ex)

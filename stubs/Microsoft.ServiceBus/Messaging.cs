@@ -35,7 +35,8 @@ namespace Microsoft.ServiceBus.Messaging
     {
         private static readonly TimeSpan serverWaitTime = TimeSpan.FromSeconds(60);
         private readonly string folder;
-        private readonly HashSet<string> locked = new HashSet<string>();
+        // Peek-locked files of all receivers, as the namespace holds them; a receiver's locks end when it closes.
+        private static readonly Dictionary<string, MessageReceiver> locked = new Dictionary<string, MessageReceiver>();
         private bool closed;
 
         internal MessageReceiver(string folder)
@@ -43,18 +44,21 @@ namespace Microsoft.ServiceBus.Messaging
             this.folder = folder;
         }
 
-        // Waits for the first message in file-name order that this receiver has not handed out; null after the server's wait time.
+        // Waits for the first message in file-name order that no receiver holds locked; null after the server's wait time.
         public async Task<BrokeredMessage> ReceiveAsync()
         {
             DateTime end = DateTime.UtcNow + serverWaitTime;
             while (true)
             {
                 if (closed) throw new ObjectDisposedException(nameof(MessageReceiver), "The receiver is closed.");
-                string file = Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault(f => !locked.Contains(f));
-                if (file != null)
+                lock (locked)
                 {
-                    locked.Add(file);
-                    return new BrokeredMessage(file, locked);
+                    string file = Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault(f => !locked.ContainsKey(f));
+                    if (file != null)
+                    {
+                        locked.Add(file, this);
+                        return new BrokeredMessage(file, locked);
+                    }
                 }
                 if (DateTime.UtcNow >= end) return null;
                 await Task.Delay(100);
@@ -64,15 +68,16 @@ namespace Microsoft.ServiceBus.Messaging
         public void Close()
         {
             closed = true;
+            lock (locked) foreach (string file in locked.Where(l => l.Value == this).Select(l => l.Key).ToList()) locked.Remove(file);
         }
     }
 
     public class BrokeredMessage
     {
         private readonly string file;
-        private readonly HashSet<string> locked;
+        private readonly Dictionary<string, MessageReceiver> locked;
 
-        internal BrokeredMessage(string file, HashSet<string> locked)
+        internal BrokeredMessage(string file, Dictionary<string, MessageReceiver> locked)
         {
             this.file = file;
             this.locked = locked;
@@ -86,8 +91,11 @@ namespace Microsoft.ServiceBus.Messaging
 
         public Task CompleteAsync()
         {
-            File.Delete(file);
-            locked.Remove(file);
+            lock (locked)
+            {
+                File.Delete(file);
+                locked.Remove(file);
+            }
             return Task.CompletedTask;
         }
     }

@@ -115,5 +115,21 @@ namespace ConsoleListener.Tests
             Put("dev00000008", "1", "ON");
             Assert.Equal(1, next.GetStream().ReadByte());
         }
+
+        [Fact]
+        public void ServesDevicesAtOnceTakingAnIdInPartsAndDropsASilentOne()
+        {
+            Start("127.0.0.1:" + port);
+            using TcpClient silent = Device();
+            using TcpClient first = Device(0, 0);
+            Thread.Sleep(500);
+            first.GetStream().Write(new byte[] { 0, 1 });
+            using TcpClient second = Device(0, 0, 0, 2);
+            Put("dev00000002", "1", "ON");
+            Put("dev00000001", "1", "OFF");
+            Assert.Equal(1, second.GetStream().ReadByte());
+            Assert.Equal(2, first.GetStream().ReadByte());
+            Assert.Equal(-1, silent.GetStream().ReadByte());
+        }
     }
 }
