@@ -36,7 +36,7 @@ namespace Microsoft.ServiceBus.Messaging
         private static readonly TimeSpan serverWaitTime = TimeSpan.FromSeconds(60);
         private readonly string folder;
         // Peek-locked files of all receivers, as the namespace holds them; a receiver's locks end when it closes.
-        private static readonly Dictionary<string, MessageReceiver> locked = new Dictionary<string, MessageReceiver>();
+        internal static readonly Dictionary<string, MessageReceiver> locked = new Dictionary<string, MessageReceiver>();
         private bool closed;
 
         internal MessageReceiver(string folder)
@@ -57,7 +57,7 @@ namespace Microsoft.ServiceBus.Messaging
                     if (file != null)
                     {
                         locked.Add(file, this);
-                        return new BrokeredMessage(file, locked);
+                        return new BrokeredMessage(file);
                     }
                 }
                 if (DateTime.UtcNow >= end) return null;
@@ -75,12 +75,10 @@ namespace Microsoft.ServiceBus.Messaging
     public class BrokeredMessage
     {
         private readonly string file;
-        private readonly Dictionary<string, MessageReceiver> locked;
 
-        internal BrokeredMessage(string file, Dictionary<string, MessageReceiver> locked)
+        internal BrokeredMessage(string file)
         {
             this.file = file;
-            this.locked = locked;
         }
 
         // The body as a Stream, the only type that Program asks for.
@@ -91,10 +89,10 @@ namespace Microsoft.ServiceBus.Messaging
 
         public Task CompleteAsync()
         {
-            lock (locked)
+            lock (MessageReceiver.locked)
             {
                 File.Delete(file);
-                locked.Remove(file);
+                MessageReceiver.locked.Remove(file);
             }
             return Task.CompletedTask;
         }
