@@ -78,8 +78,7 @@ namespace ConsoleListener
                                         Console.WriteLine("Reading the Queue");
                                         Trace.WriteLine("Reading the Queue");
 
-                                        BrokeredMessage message = null;
-                                        message = await receiver.ReceiveAsync();
+                                        BrokeredMessage message = await receiver.ReceiveAsync();
                                         try
                                         {
                                             if (message != null)
