@@ -163,8 +163,8 @@ namespace ConsoleListener
         {
             string[] ep = endPoint.Split(':');
             if (ep.Length != 2) throw new FormatException("Invalid endpoint format");
-            System.Net.IPAddress ip;
-            if (!System.Net.IPAddress.TryParse(ep[0], out ip))
+            IPAddress ip;
+            if (!IPAddress.TryParse(ep[0], out ip))
             {
                 throw new FormatException("Invalid ip-adress");
             }
